@@ -79,9 +79,9 @@ namespace ACEOidcClient
                 throw new Exception("Unable to retreive token. Empty result from token endpoint.");
             }
 
-            if (!string.IsNullOrWhiteSpace(result.Error) || !string.IsNullOrWhiteSpace(result.ErrorDescription))
+            if (!string.IsNullOrWhiteSpace(result.Error))
             {
-                throw new Exception(result.Error + " - " + result.ErrorDescription);
+                throw new Exception(result.Error);
             }
 
             var accessToken = result.AccessToken;
