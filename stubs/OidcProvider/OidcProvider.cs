@@ -57,9 +57,10 @@ namespace OidcProvider
                             form = reader.ReadToEnd();
                         }
                         var fields = HttpUtility.ParseQueryString(form);
-                        var issued = fields["code"] != null && codes.TryGetValue(fields["code"], out var grant)
+                        var redeemed = fields["code"] ?? "";
+                        var issued = codes.TryGetValue(redeemed, out var grant)
                             && grant.ClientId == fields["client_id"] && grant.RedirectUri == fields["redirect_uri"] ? grant : default;
-                        if (fields["code"] != null) codes.Remove(fields["code"]);
+                        codes.Remove(redeemed);
                         status = 400;
                         if (issued.ClientId == null) body = "{\"error\":\"invalid_grant\"}";
                         else if (fields["client_secret"] != clientSecret) body = "{\"error\":\"invalid_client\"}";
