@@ -5,6 +5,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using IdentityModel.OidcClient;
 using Microsoft.IdentityModel.Tokens;
@@ -99,12 +100,14 @@ namespace ACEOidcClient
                 try
                 {
                     var redirectUrl = $"http://127.0.0.1:{loopbackPort+retryAttempts}/";
-                    var loginTask = LoginAsync(authority, clientId, codeChallenge,redirectUrl, numberOfAuthenticationCodes);
+                    var cancellation = new CancellationTokenSource();
+                    var loginTask = LoginAsync(authority, clientId, codeChallenge,redirectUrl, numberOfAuthenticationCodes, cancellation.Token);
                     var completedTask = await Task.WhenAny(loginTask, Task.Delay(timeout));
                     if (completedTask == loginTask)
                     {
                         return new SignInResult(await loginTask, redirectUrl);
                     }
+                    cancellation.Cancel();
                     throw new TimeoutException($"Sign in operation failed. Timeout after {timeout}ms.");
                 }
                 catch (Exception ae) when (ae is HttpListenerException || (ae is AggregateException aggregate && aggregate.InnerExceptions.OfType<HttpListenerException>().Any()))
@@ -125,13 +128,14 @@ namespace ACEOidcClient
         }
 
         private async Task<string[]> LoginAsync(string authority, string clientId, string codeChallenge, 
-            string redirectUrl, int numberOfAuthenticationCodes)
+            string redirectUrl, int numberOfAuthenticationCodes, CancellationToken cancellationToken)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls
                                                    | SecurityProtocolType.Tls11
                                                    | SecurityProtocolType.Tls12;
 
             using (var http = new HttpListener())
+            using (cancellationToken.Register(() => http.Stop()))
             {
                 http.Prefixes.Add(redirectUrl);
                 http.Start();

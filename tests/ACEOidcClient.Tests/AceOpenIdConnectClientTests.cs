@@ -92,6 +92,7 @@ namespace ACEOidcClient.Tests
 
             var timeout = Assert.Throws<Exception>(() => client.SignIn(Authority, "app", CodeChallenge, timeout: 1, loopbackPort: 58920));
             Assert.Equal("Sign in operation failed. Timeout after 1ms.", timeout.Message);
+            HoldPort(58920).Close(); // the timed-out sign-in no longer holds its port
         }
 
         private static HttpListener HoldPort(int port)
