@@ -140,7 +140,7 @@ namespace ACEOidcClient
                 http.Prefixes.Add(redirectUrl);
                 http.Start();
 
-                var browser = new OidcClient(new OidcClientOptions
+                var oidcClient = new OidcClient(new OidcClientOptions
                 {
                     Authority = authority,
                     ClientId = clientId,
@@ -151,7 +151,7 @@ namespace ACEOidcClient
                 var nonce = GenerateNonce(codeChallenge);
                 var state = GenerateState();
                 var parameters = CreateAuthorizeParameters(clientId, state, nonce, codeChallenge, redirectUrl);
-                var authorizeState = await browser.PrepareLoginAsync(parameters);
+                var authorizeState = await oidcClient.PrepareLoginAsync(parameters);
                 System.Diagnostics.Process.Start(authorizeState.StartUrl);
 
                 var authenticationCodes = new List<string>();
