@@ -160,8 +160,8 @@ namespace ACEOidcClient
                     var httpContext = await http.GetContextAsync();
                     var code = httpContext.Request.QueryString["code"];
                     var returnedState = httpContext.Request.QueryString["state"];
-                    var response = string.Equals(returnedState, state, StringComparison.Ordinal) ? code : null;
-                    authenticationCodes.Add(response);
+                    var authenticationCode = string.Equals(returnedState, state, StringComparison.Ordinal) ? code : null;
+                    authenticationCodes.Add(authenticationCode);
 
                     if (authenticationCodes.Count() < numberOfAuthenticationCodes)
                     {
