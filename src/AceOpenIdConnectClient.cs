@@ -263,8 +263,7 @@ namespace ACEOidcClient
         {
             AccessToken = accessToken;
             IdentityToken = identityToken;
-            IClaim[] c = claims;
-            Claims = c;
+            Claims = claims;
         }
 
         public string AccessToken { get; protected set; }
